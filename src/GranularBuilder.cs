@@ -16,6 +16,15 @@ namespace audGranularBuilder
             PitchValues,
         }
 
+        enum LoopTypes
+        {
+            LOOPTYPE_SEQUENTIAL,
+            LOOPTYPE_RANDOM,
+            LOOPTYPE_WALK,
+            LOOPTYPE_REVERSE,
+            LOOPTYPE_MIXED,
+        }
+
         /// <summary>
         /// Lets a float's IEEE bit pattern be read back as a uint without conversion, so pitch
         /// values can be written and endian-swapped as raw 32-bit words.
