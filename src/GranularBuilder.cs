@@ -310,10 +310,10 @@ namespace audGranularBuilder
                                 uint frameOffset = ComputeFrameOffsetFromSamples(seekTable, (uint)sampleOffsetArrayList[sampleOffsetArrayListIndex]);
                                 granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(frameOffset, this.Platform)));
 
-                                // The second value is measured from the grain's start, shifted by
-                                // the priming frame, 16 samples and 256 samples, not from the next
-                                // grain's offset.
-                                uint frameAndSkipCount = ComputeFrameOffsetFromSamples(seekTable, (uint)sampleOffsetArrayList[sampleOffsetArrayListIndex] + 1152 + 16 + 256);
+                                // The second value is measured at the grain's end, the same bound
+                                // as frameEndSample: the next grain's start plus 256, shifted by
+                                // the priming frame and 16 samples.
+                                uint frameAndSkipCount = ComputeFrameOffsetFromSamples(seekTable, (uint)sampleOffsetArrayList[nextGrainIndex] + 1152 + 16 + 256);
                                 granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)frameAndSkipCount, this.Platform)));                            
                             }
                         }

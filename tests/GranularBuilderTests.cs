@@ -175,6 +175,19 @@ namespace GranularBuilderTests
         }
 
         [Fact]
+        public void Ps3CompressedSeekDataRunsToTheNextGrain()
+        {
+            WriteAsset(new short[8000], 8000, 2, new string[] { "0 1.0", "1000 1.0", "3000 1.0", "6000 1.0" });
+            // Ten frames whose entries are 100 to 109, stored big-endian.
+            File.WriteAllBytes(Path.Combine(m_Folder, "ASSET.SEEKTABLE"), Enumerable.Range(100, 10).SelectMany(entry => new byte[] { 0, (byte)entry }).ToArray());
+
+            Build("PS3");
+
+            long[] fields = ReadFields(".GRANULARGRAINS", true, 4, 4, 4, 4, 2, 2);
+            Assert.Equal(new long[] { 0, 201, 0, 303, 201, 615, 510, 615 }, Enumerable.Range(0, 4).SelectMany(grain => fields.Skip(grain * 6 + 2).Take(2)));
+        }
+
+        [Fact]
         public void GranularAssetWithoutGrnExitsWithError()
         {
             WriteAsset(PeakSamples(), 8000, 101, null);
