@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -105,17 +106,19 @@ namespace GranularBuilderTests
         long[] ReadFields(string extension, bool bigEndian, params int[] widths)
         {
             byte[] bytes = File.ReadAllBytes(Path.Combine(m_Folder, "ASSET" + extension));
-            long[] fields = new long[0];
-            for(int offset = 0, field = 0; offset < bytes.Length; offset += widths[field++ % widths.Length])
+            List<long> fields = new List<long>();
+            for(int offset = 0; offset < bytes.Length; )
             {
+                int width = widths[fields.Count % widths.Length];
                 long value = 0;
-                for(int index = 0; index < widths[field % widths.Length]; ++index)
+                for(int index = 0; index < width; ++index)
                 {
-                    value |= (long)bytes[offset + (bigEndian ? widths[field % widths.Length] - 1 - index : index)] << (8 * index);
+                    value |= (long)bytes[offset + (bigEndian ? width - 1 - index : index)] << (8 * index);
                 }
-                fields = fields.Concat(new[] { value }).ToArray();
+                fields.Add(value);
+                offset += width;
             }
-            return fields;
+            return fields.ToArray();
         }
 
         [Theory]
