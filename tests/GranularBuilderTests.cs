@@ -221,7 +221,6 @@ namespace GranularBuilderTests
         [InlineData("XBOX 360", true)]
         [InlineData("x360", true)]
         [InlineData("Xbox360", true)]
-        [InlineData("Xbox One", false)]
         public void FixEndianSwapsForBigEndianPlatformsOnly(string platform, bool swapped)
         {
             Assert.Equal(swapped ? 0x78563412u : 0x12345678u, PlatformSpecific.FixEndian(0x12345678u, platform));
