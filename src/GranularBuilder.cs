@@ -151,11 +151,16 @@ namespace audGranularBuilder
                     int nextGrainStartIndex = sampleOffsetArrayListIndex + 1;
 
                     // The last grain has no following grain to bound its window, so it reuses the
-                    // previous grain's peak.
+                    // previous grain's peak. A lone grain has no previous peak, so its window runs
+                    // to 256 samples past its own start, the bound the packets give it.
                     if(nextGrainStartIndex >= sampleOffsetArrayList.Count)
                     {
-                        currentWindowRMSArray.Add(currentWindowRMSArray[currentWindowRMSArray.Count - 1]);
-                        continue;
+                        if(currentWindowRMSArray.Count > 0)
+                        {
+                            currentWindowRMSArray.Add(currentWindowRMSArray[currentWindowRMSArray.Count - 1]);
+                            continue;
+                        }
+                        nextGrainStartIndex = currentGrainStartIndex;
                     }
 
                     // Start all values at the absolute minimum.
@@ -577,8 +582,8 @@ namespace audGranularBuilder
                                 grainLine = grainLine.Replace("</pitch>", "");
                                 grainLine = grainLine.Replace(" ","");
 
-                                // Convert.ToSingle uses the current culture's decimal separator.
-                                float pitch = Convert.ToSingle(grainLine);
+                                // The .grn file always writes pitches with a dot, whatever the build machine's culture.
+                                float pitch = Convert.ToSingle(grainLine, System.Globalization.CultureInfo.InvariantCulture);
 
                                 audGrainData grainData = new audGrainData();
                                 grainData.startSample = currentStartSample;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -147,6 +148,22 @@ namespace GranularBuilderTests
                 1000, kPitch15, 32767, 22844,
                 2000, kPitch2, 32767, 22844,
                 kRatioHalf }, ReadFields(".GRANULARGRAINS", false, 4, 4, 2, 2));
+
+            // On a comma-decimal machine the dotted pitches still read the same, and a lone grain
+            // measures its own window: samples 1000 to 1255 hold the peak of 3000.
+            WriteAsset(PeakSamples(), 8000, 101, new string[] { "2000 1.5" });
+            CultureInfo previous = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Build("PC");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = previous;
+            }
+
+            Assert.Equal(new long[] { 1000, kPitch15, 3000, 3000, kRatioHalf }, ReadFields(".GRANULARGRAINS", false, 4, 4, 2, 2));
         }
 
         [Theory]
