@@ -243,8 +243,6 @@ namespace audGranularBuilder
                         nextGrainIndex = sampleOffsetArrayListIndex;
                     }
 
-                    byte[] rawBuffer = WaveFile.Data.RawData;
-
                     if(isXbox360)
                     {
                         // Do nothing.
@@ -491,8 +489,6 @@ namespace audGranularBuilder
         /// </summary>
         uint ComputeFrameOffsetFromSamples(List<ushort> seekTable, uint sampleOffset)
         {
-            int frameCount = seekTable.Count;
-
             // At this point simply use precision packing as there is no accurate way to determine frame indexes.
             uint frameOffset = sampleOffset / 1152;
            
