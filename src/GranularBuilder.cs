@@ -195,7 +195,7 @@ namespace audGranularBuilder
 
                             // This keeps the largest magnitude in the window, not a root mean
                             // square.
-                            currentSampleValue = (ushort)System.Math.Max((uint)currentSampleValue, (uint)magnitizedSampleValue);
+                            currentSampleValue = System.Math.Max(currentSampleValue, magnitizedSampleValue);
                         }
                     }
 
@@ -317,7 +317,7 @@ namespace audGranularBuilder
                                 // as frameEndSample: the next grain's start plus 256, shifted by
                                 // the priming frame and 16 samples.
                                 uint frameAndSkipCount = ComputeFrameOffsetFromSamples(seekTable, (uint)sampleOffsetArrayList[nextGrainIndex] + 1152 + 16 + 256);
-                                granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((uint)frameAndSkipCount, this.Platform)));                            
+                                granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian(frameAndSkipCount, this.Platform)));                            
                             }
                         }
                     }
@@ -396,8 +396,8 @@ namespace audGranularBuilder
                     }
 
                     // Every platform ends its packet with the window peak, then the smoothed peak.
-                    granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((ushort)(ushort)currentWindowRMSArray[sampleOffsetArrayListIndex], this.Platform)));                            
-                    granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((ushort)(ushort)smoothedWindowRMSArray[sampleOffsetArrayListIndex], this.Platform)));                            
+                    granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((ushort)currentWindowRMSArray[sampleOffsetArrayListIndex], this.Platform)));                            
+                    granularBuildWriter.Write(BitConverter.GetBytes(PlatformSpecific.FixEndian((ushort)smoothedWindowRMSArray[sampleOffsetArrayListIndex], this.Platform)));                            
                 }
 
                 // Write in 2.0 event information
@@ -451,12 +451,12 @@ namespace audGranularBuilder
                 byte[] rawSampleBytes = BitConverter.GetBytes(rawSamples);
 
                 int frameCount = GetXmaPacketFrameCount(rawSampleBytes);
-                int skipCount = (int)(GetXmaPacketSkipCount(rawSampleBytes) + 1);                
+                int skipCount = GetXmaPacketSkipCount(rawSampleBytes) + 1;                
 
                 // The out value lags by one packet, so it holds the samples before the packet that
                 // is returned.
                 samplesSkipped = skippedSamples;
-                skippedSamples += (int)(frameCount * 512);
+                skippedSamples += frameCount * 512;
 
                 // Count up the values on the current frame only, add to our skip total.
                 if(skippedSamples > samplesToSkip)
@@ -464,7 +464,7 @@ namespace audGranularBuilder
                     return skipAmount;
                 }
 
-                skipAmount += (int)(skipCount * 2048);
+                skipAmount += skipCount * 2048;
             }
 
             // Return the amount of bytes we need to skip to satisfy the number of samples in samplesToSkip.
