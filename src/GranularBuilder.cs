@@ -492,15 +492,15 @@ namespace audGranularBuilder
             // At this point simply use precision packing as there is no accurate way to determine frame indexes.
             uint frameOffset = sampleOffset / 1152;
            
-            uint webframeOffset = 0;
+            uint seekOffset = 0;
 
             for(int frameIndex = 0; frameIndex < (int)Math.Min((long)frameOffset, seekTable.Count); ++frameIndex)
             {
-                webframeOffset += seekTable[frameIndex];
+                seekOffset += seekTable[frameIndex];
             }
 
 
-            return webframeOffset;
+            return seekOffset;
         }
 
         /// <summary>
@@ -663,11 +663,11 @@ namespace audGranularBuilder
                     actualGrainBinaryWriter.Write(BitConverter.GetBytes(grainData.startSample));                    
 
                     // Convert the float to a 32 bit representation.
-                    float_union floatVertion;
-                    floatVertion.pitchUInt = 0; // This is so we can silence a warning about having un-initialized data. It is overwritten when we assign our float version to it.
-                    floatVertion.pitchFloat = grainData.pitch; 
+                    float_union floatVersion;
+                    floatVersion.pitchUInt = 0; // This is so we can silence a warning about having un-initialized data. It is overwritten when we assign our float version to it.
+                    floatVersion.pitchFloat = grainData.pitch; 
 
-                    actualGrainBinaryWriter.Write(BitConverter.GetBytes(floatVertion.pitchUInt));                    
+                    actualGrainBinaryWriter.Write(BitConverter.GetBytes(floatVersion.pitchUInt));                    
                 }
 
                 // Close these streams for now, we don't need them.
