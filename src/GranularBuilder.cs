@@ -402,8 +402,6 @@ namespace audGranularBuilder
 
                 // Write in 2.0 event information
                 float_union finalPitchValue;
-                // This assignment only satisfies definite assignment. The float store on the next
-                // line overwrites the same 4 bytes.
                 finalPitchValue.pitchUInt = 0; // This is so we can silence a warning about having un-initialized data. It is overwritten when we assign our float version to it.
                 finalPitchValue.pitchFloat = adjustedGrainRatio; 
                 // One trailing word after all packets holds the resample ratio's float bits.
